@@ -100,8 +100,7 @@ namespace MIRIVO.Bg.PerformanceControlACOnly
                 // Blocks the constructor until the async query finishes. Running it on the thread
                 // pool keeps the await off the calling thread's context.
                 var task = System.Threading.Tasks.Task.Run(async () => await HomeInfoHelper.ChechIfnVidiaAsync());
-                task.Wait();
-                return task.Result;
+                return task.GetAwaiter().GetResult();
             }
             catch (HsaClientException e)
             {
