@@ -83,9 +83,9 @@ namespace MIRIVO.Bg.BackgroundBasic
     /// <summary>The base of every background module; the event methods do nothing unless a module overrides them.</summary>
     public abstract class BaseEntry
     {
-        protected BackgroundConnection _connection;
-        protected string _privateKey;
-        protected string _publicKey;
+        protected readonly BackgroundConnection _connection;
+        protected readonly string _privateKey;
+        protected readonly string _publicKey;
         protected AppServiceConnectionStatus _connectionStatus = AppServiceConnectionStatus.Success;
 
         protected BaseEntry(object initObj)
