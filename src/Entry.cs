@@ -226,7 +226,7 @@ namespace MIRIVO.Bg.PerformanceControlACOnly
 
         public override void Terminated()
         {
-            _dynamicPowerControl.Stop();
+            _dynamicPowerControl?.Stop();
             base.Terminated();
         }
 
@@ -254,11 +254,12 @@ namespace MIRIVO.Bg.PerformanceControlACOnly
                 _userUnlockOrLogon = true;
 
                 // This reads the status cached by the last power event, not a fresh reading. If
-                // tuning is already running, only its parameters are reset.
+                // tuning was started before, it is resumed and its parameters are reset.
                 if (_powerLineStatus == PowerLineStatus.Online)
                 {
                     if (_dynamicPowerStarted)
                     {
+                        _dynamicPowerControl.Resume();
                         _dynamicPowerControl.ResetParameters();
                     }
                     else

@@ -18,7 +18,7 @@ using static MIRIVO.Cross.CommonLib.CrossModulesObserver;
 
 public class EntryTests
 {
-    private const string SettingsKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\MIRIVO\PerformanceControl";
+    private const string SettingsKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\MIRIVO\PerformanceControl", BiosKey = @"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS";
     private static readonly RSACryptoServiceProvider ModuleKey = new RSACryptoServiceProvider(2048), FrontEndKey = new RSACryptoServiceProvider(2048);
     private readonly AppServiceConnection _connection = new AppServiceConnection();
     private readonly List<CrossModulesObserverEvent> _events = new List<CrossModulesObserverEvent>();
@@ -26,12 +26,15 @@ public class EntryTests
 
     public EntryTests()
     {
-        Registry.SetValue(@"HKEY_LOCAL_MACHINE\HARDWARE\DESCRIPTION\System\BIOS", "SystemSKU", "17E1");
+        Registry.SetValue(BiosKey, "SystemSKU", "17E1");
         Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Control\Class\{4d36e968-e325-11ce-bfc1-08002be10318}", false);
         GetInstance().Notified += _events.Add;
-        _entry = new Entry(new BackgroundInitObject { Connection = _connection, PrivateKey = ModuleKey.ToXmlString(true), PublicKey = FrontEndKey.ToXmlString(false) });
+        _entry = NewEntry();
         GetInstance().Notified -= _events.Add;
     }
+
+    private Entry NewEntry() =>
+        new Entry(new BackgroundInitObject { Connection = _connection, PrivateKey = ModuleKey.ToXmlString(true), PublicKey = FrontEndKey.ToXmlString(false) });
 
     private ValueSet Send(string command, string value) =>
         _connection.SendMessageAsync(CryptographyHelper.EncryptCommand(command, value, ModuleKey.ToXmlString(false))).Result.Message;
@@ -69,13 +72,15 @@ public class EntryTests
     }
 
     [Fact]
-    public void TerminatedWritesTheDefaultLimits()
+    public void TerminatedWritesTheDefaultLimitsAndPassesOverAnUnknownPlatform()
     {
         XtuService.SetPowerLimits(1, 1);
 
         _entry.Terminated();
 
         Assert.Equal((28, 64), Limits);
+        Registry.SetValue(BiosKey, "SystemSKU", "0000");
+        Assert.Null(Record.Exception(NewEntry().Terminated));
     }
 
     [Fact]
