@@ -84,10 +84,7 @@ namespace MIRIVO.Bg.PerformanceControlACOnly
 
         private PowerLineStatus GetsPowerLineStatus()
         {
-            PowerLineStatus powerLineStatus;
-
-            PowerStatus pwrStat = SystemInformation.PowerStatus;
-            powerLineStatus = pwrStat.PowerLineStatus;
+            PowerLineStatus powerLineStatus = SystemInformation.PowerStatus.PowerLineStatus;
             BgLoggingHelper.Log($"PowerLine Status = {powerLineStatus}", LoggingLevel.Information);
 
             return powerLineStatus;
